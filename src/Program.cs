@@ -23,7 +23,7 @@ internal static class Program
                 throw new ArgumentException("Invalid updater arguments.");
             }
 
-            installDirectory = Path.GetFullPath(installDirectory);
+            installDirectory = Path.GetFullPath(installDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             archivePath = Path.GetFullPath(archivePath);
             if (!File.Exists(archivePath))
                 throw new FileNotFoundException("Update archive was not found.", archivePath);

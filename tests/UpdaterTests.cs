@@ -48,9 +48,10 @@ public class UpdaterTests : IDisposable
     }
 
     [Theory]
-    [InlineData("LunaPlayer/")]
-    [InlineData("")]
-    public void AppliesUpdateAndStartsPlayer(string prefix)
+    [InlineData("LunaPlayer/", "install")]
+    [InlineData("", "install")]
+    [InlineData("", "install/")]
+    public void AppliesUpdateAndStartsPlayer(string prefix, string installArgument)
     {
         using (var zip = ZipFile.Open(Path.Combine(directory, "update.zip"), ZipArchiveMode.Create))
         {
@@ -58,7 +59,7 @@ public class UpdaterTests : IDisposable
             zip.CreateEntry(prefix + "data/level.txt");
         }
 
-        Assert.Equal(0, RunUpdater("--pid", exitedPid, "--archive", "update.zip", "--install-dir", "install", "--executable", "luna_player.exe"));
+        Assert.Equal(0, RunUpdater("--pid", exitedPid, "--archive", "update.zip", "--install-dir", installArgument, "--executable", "luna_player.exe"));
 
         Assert.False(File.Exists(Path.Combine(install, "old.txt")));
         Assert.True(File.Exists(Path.Combine(install, "data/level.txt")));
